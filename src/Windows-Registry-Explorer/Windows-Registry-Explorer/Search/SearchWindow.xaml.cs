@@ -7,6 +7,10 @@ using System.Windows.Media;
 
 namespace RegistryScanner
 {
+    public enum DataType {
+        Keys, Values, Data
+    }
+
     /// <summary>
     /// Interaction logic for SearchWindow.xaml
     /// </summary>
