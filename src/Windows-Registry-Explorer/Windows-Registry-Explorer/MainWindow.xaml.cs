@@ -304,8 +304,8 @@ namespace RegistryScanner {
         private void ctxDeleteKey_Click(object sender, RoutedEventArgs e) {
             if(MessageBox.Show(FindResource("removeKeysQuestion").ToString(), "WARNING", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes) {
                 if(listKeys.SelectedItems.Count > 0) {
-                    bool export = MessageBox.Show(FindResource("backupKeysQuestion").ToString(), "ATTENTION", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes ?
-                        (saveFile.ShowDialog() == System.Windows.Forms.DialogResult.OK) ? true : false : false;
+                    bool export = MessageBox.Show(FindResource("backupKeysQuestion").ToString(), "ATTENTION", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes &&
+                        saveFile.ShowDialog() == System.Windows.Forms.DialogResult.OK;
 
                     //Creo una copia fissa, altrimenti la collection delle selezioni viene azzerata dopo il primo passo dello stesso foreach
                     RegKey[] toRemove = new RegKey[listKeys.SelectedItems.Count];
