@@ -29,7 +29,7 @@ namespace RegistryScanner {
         private CancellationToken token;
         private GridViewColumnHeader lastSelectedHeader = null;
         private ListSortDirection lastDirection = ListSortDirection.Ascending;
-        private System.Diagnostics.Stopwatch watcher = new System.Diagnostics.Stopwatch();
+        private Stopwatch watcher = new Stopwatch();
         private DispatcherTimer timer = new DispatcherTimer(DispatcherPriority.Background);
         private System.Windows.Forms.FolderBrowserDialog saveFile = new System.Windows.Forms.FolderBrowserDialog();
 
@@ -82,7 +82,7 @@ namespace RegistryScanner {
                 this.searchTasks = new Task[option.WhereSearch.Count];
                 this.tokenSource = new CancellationTokenSource();
                 this.token = tokenSource.Token;
-                this.TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Indeterminate;
+                this.TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Indeterminate;
                 watcher.Restart(); timer.Start();
 
                 //Lancia i vari task, uno per ogni valore nella lista dove cercare
@@ -128,13 +128,13 @@ namespace RegistryScanner {
                 listKeys.ItemsSource = foundKeys;
                 btnPause.Content = FindResource("btnResume.Text").ToString();
                 progressBar.Visibility = Visibility.Hidden;
-                TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Paused;
+                TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Paused;
             } else {
                 pause.Set();
                 watcher.Start();
                 btnPause.Content = FindResource("btnPause.Text").ToString();
                 progressBar.Visibility = Visibility.Visible;
-                TaskbarItemInfo.ProgressState = System.Windows.Shell.TaskbarItemProgressState.Indeterminate;
+                TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Indeterminate;
             }
         }
 
