@@ -89,8 +89,8 @@ namespace RegistryScanner
                 for(int i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
                 {
                     DependencyObject child = VisualTreeHelper.GetChild(depObj, i);
-                    if(child != null && child is T)
-                        yield return (T)child;
+                    if(child is T typedChild)
+                        yield return typedChild;
 
                     foreach(T childOfChild in FindVisualChildren<T>(child))
                         yield return childOfChild;
