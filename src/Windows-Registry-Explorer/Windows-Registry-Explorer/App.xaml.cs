@@ -37,7 +37,7 @@ namespace RegistryScanner
             // Lingua non trovata, impostarla su EN
             if (resourceDictionary == null)
             {
-                requestedCulture = $"Languages/en-US.xaml";
+                requestedCulture = "Languages/en-US.xaml";
                 culture = "en-US";
 
                 resourceDictionary = dictionaryList.FirstOrDefault(d =>
