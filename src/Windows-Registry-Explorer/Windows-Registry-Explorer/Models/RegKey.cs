@@ -58,7 +58,7 @@ namespace RegistryScanner
                 registry.DeleteSubKeyTree(key, false);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -77,7 +77,7 @@ namespace RegistryScanner
                 // Delete from collection
                 Values.Remove(value);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
